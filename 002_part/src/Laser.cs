@@ -55,6 +55,7 @@ class Program {
    GestureCheck.Run(dock);log.Add("HID registration, chord and frame tests passed");
    await TouchCheck.CheckWidth(dock,pad);log.Add("width slider thin and thick, glow geometry passed");
    await TouchCheck.RunMouse(dock,pad);log.Add("mouse draw/off/on cycles=3 passed");
+   await TouchCheck.Run(dock,pad);log.Add("touch draw/off/on cycles=3 passed");
    log.Add("off="+off+" on="+on+" toggle="+toggleHit+" expired="+expired+" restored="+restored);result=off&&on&&toggleHit&&expired&&restored?0:1;
   }catch(Exception ex){log.Add(ex.ToString());}finally{File.WriteAllLines(args[1],log);pad.Close();dock.Close();if(File.Exists(preference))File.Delete(preference);}}));
   app.Run();return result;

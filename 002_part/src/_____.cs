@@ -185,7 +185,7 @@ internal class LaserBoard : Window
         timer.Tick += delegate { Advance(); };
     }
 
-    public void Begin(Point p, int id)
+    public void Begin(Point p, int id = -1)
     {
         source = id;
         var line = new GlowStroke(Color, InkWidth);
