@@ -75,7 +75,9 @@ switch (args.FirstOrDefault())
         else
         {
             using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=updates.example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            // A subject of its own for each certificate made: Mono's cert-sync keys its store by
+            // subject, and would drop a new certificate whose subject an old one already has.
+            var request = new CertificateRequest("CN=updates.example, O=stand-in " + Guid.NewGuid().ToString("N"), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var names = new SubjectAlternativeNameBuilder();
             names.AddDnsName("updates.example");
             request.CertificateExtensions.Add(names.Build());
