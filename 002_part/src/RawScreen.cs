@@ -48,12 +48,20 @@ internal sealed class RawScreen : IDisposable
     private readonly HwndSourceHook hook; // HwndSource keeps hooks only weakly, so this field holds it
     private readonly bool registered;
     private readonly int error;
-    // Preparsed HID data, kept per device handle and freed on Dispose.
-    private readonly Dictionary<IntPtr, IntPtr> devices = new Dictionary<IntPtr, IntPtr>();
+    // Each touch screen's preparsed HID data and what it tells of every report, kept per device
+    // handle; the preparsed data is freed on Dispose.
+    private readonly Dictionary<IntPtr, Screen> devices = new Dictionary<IntPtr, Screen>();
     private int expected, seen, touching; // the frame being collected
     private bool held; // a chord toggled and no frame without touches has come since
 
     public bool Enabled = true;
+
+    private sealed class Screen
+    {
+        public IntPtr Preparsed;
+        public ushort Contacts; // contacts that one report carries
+        public uint Usages; // the longest list of buttons that a report can have on
+    }
 
     public string Status
     {
@@ -99,57 +107,58 @@ internal sealed class RawScreen : IDisposable
         if (GetRawInputData(input, RID_INPUT, data, ref size, (uint)header) != size) return;
         if (BitConverter.ToUInt32(data, 0) != RIM_TYPEHID) return;
         IntPtr device = IntPtr.Size == 8 ? new IntPtr(BitConverter.ToInt64(data, 8)) : new IntPtr(BitConverter.ToInt32(data, 8));
-        IntPtr preparsed = Preparsed(device);
-        if (preparsed == IntPtr.Zero) return;
+        Screen screen = Find(device);
+        if (screen == null) return;
         int length = BitConverter.ToInt32(data, header), count = BitConverter.ToInt32(data, header + 4);
         for (int i = 0; i < count && header + 8 + (i + 1) * length <= data.Length; i++)
         {
             var report = new byte[length];
             Buffer.BlockCopy(data, header + 8 + i * length, report, 0, length);
-            Decode(preparsed, report);
+            Decode(screen, report);
         }
     }
 
-    private IntPtr Preparsed(IntPtr device)
+    private Screen Find(IntPtr device)
     {
-        IntPtr preparsed;
-        if (devices.TryGetValue(device, out preparsed)) return preparsed;
+        Screen screen;
+        if (devices.TryGetValue(device, out screen)) return screen;
         uint size = 0;
         GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, IntPtr.Zero, ref size);
-        if (size == 0) return IntPtr.Zero;
-        preparsed = Marshal.AllocHGlobal((int)size);
-        if (GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, preparsed, ref size) == uint.MaxValue)
-        {
-            Marshal.FreeHGlobal(preparsed);
-            return IntPtr.Zero;
-        }
-        devices[device] = preparsed;
-        return preparsed;
-    }
-
-    private void Decode(IntPtr preparsed, byte[] report)
-    {
-        uint count;
-        // A report without a contact count (another report id of the device) is no touch frame.
-        if (HidP_GetUsageValue(HidP_Input, Digitizer, 0, ContactCount, out count, preparsed, report, (uint)report.Length)
-            != HIDP_STATUS_SUCCESS) return;
+        if (size == 0) return null;
+        IntPtr preparsed = Marshal.AllocHGlobal((int)size);
         // HIDP_CAPS is 32 USHORTs; the 25th is NumberInputValueCaps. A HIDP_VALUE_CAPS is 72 bytes.
         var caps = new ushort[32];
-        if (HidP_GetCaps(preparsed, caps) != HIDP_STATUS_SUCCESS) return;
+        bool parsed = GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, preparsed, ref size) != uint.MaxValue &&
+                      HidP_GetCaps(preparsed, caps) == HIDP_STATUS_SUCCESS;
         ushort contacts = caps[24];
         // Each finger collection has one Contact Identifier, so their value caps count the contacts
         // that one report carries.
-        if (HidP_GetSpecificValueCaps(HidP_Input, Digitizer, 0, ContactId, new byte[72 * Math.Max(1, (int)contacts)],
-            ref contacts, preparsed) != HIDP_STATUS_SUCCESS) return;
+        if (!parsed || HidP_GetSpecificValueCaps(HidP_Input, Digitizer, 0, ContactId, new byte[72 * Math.Max(1, (int)contacts)],
+                ref contacts, preparsed) != HIDP_STATUS_SUCCESS)
+        {
+            Marshal.FreeHGlobal(preparsed);
+            return null;
+        }
+        screen = new Screen { Preparsed = preparsed, Contacts = contacts, Usages = HidP_MaxUsageListLength(HidP_Input, 0, preparsed) };
+        devices[device] = screen;
+        return screen;
+    }
+
+    private void Decode(Screen screen, byte[] report)
+    {
+        uint count;
+        // A report without a contact count (another report id of the device) is no touch frame.
+        if (HidP_GetUsageValue(HidP_Input, Digitizer, 0, ContactCount, out count, screen.Preparsed, report, (uint)report.Length)
+            != HIDP_STATUS_SUCCESS) return;
         // Link collection 0 lists the buttons that are on in every finger collection, as
         // USAGE_AND_PAGE pairs: the usage, then its page.
-        uint length = HidP_MaxUsageListLength(HidP_Input, 0, preparsed);
+        uint length = screen.Usages;
         var list = new ushort[2 * length];
         int tips = 0;
-        if (HidP_GetUsagesEx(HidP_Input, 0, list, ref length, preparsed, report, (uint)report.Length) == HIDP_STATUS_SUCCESS)
+        if (HidP_GetUsagesEx(HidP_Input, 0, list, ref length, screen.Preparsed, report, (uint)report.Length) == HIDP_STATUS_SUCCESS)
             for (int i = 0; i < length; i++)
                 if (list[2 * i] == TipSwitch && list[2 * i + 1] == Digitizer) tips++;
-        Report((int)count, contacts, tips);
+        Report((int)count, screen.Contacts, tips);
     }
 
     // One decoded report: its contact count, the contacts it carries and how many of them touch.
@@ -176,7 +185,7 @@ internal sealed class RawScreen : IDisposable
     {
         Register(RIDEV_REMOVE, IntPtr.Zero);
         source.RemoveHook(hook);
-        foreach (IntPtr preparsed in devices.Values) Marshal.FreeHGlobal(preparsed);
+        foreach (Screen screen in devices.Values) Marshal.FreeHGlobal(screen.Preparsed);
         devices.Clear();
     }
 }

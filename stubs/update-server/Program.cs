@@ -60,8 +60,9 @@ switch (args.FirstOrDefault())
         foreach (string oldPath in args.Skip(4))
         {
             byte[] old = File.ReadAllBytes(oldPath), patch = Delta(old, image);
-            File.WriteAllBytes(Path.Combine(dir, Digest(old) + ".cld"), patch);
-            rows.Add(Digest(old) + " " + Digest(patch));
+            string from = Digest(old);
+            File.WriteAllBytes(Path.Combine(dir, from + ".cld"), patch);
+            rows.Add(from + " " + Digest(patch));
         }
         File.WriteAllBytes(Path.Combine(args[1], "channel.feed"), Sign(args[2], image, rows));
         return 0;
