@@ -133,7 +133,7 @@ internal class LaserBoard : Window
             e.Handled = true;
             // Only one stroke is drawn at a time. A second pen or finger landing mid-stroke is
             // swallowed.
-            if (active == null) Begin(e.GetPosition(this), e.StylusDevice.Id);
+            if (active == null) { Begin(e.GetPosition(this), e.StylusDevice.Id); e.StylusDevice.Capture(this); }
         };
         PreviewStylusMove += delegate(object s, StylusEventArgs e)
         {
@@ -148,6 +148,7 @@ internal class LaserBoard : Window
             if (active == null || source != e.StylusDevice.Id) return;
             Add(e.GetPosition(this));
             End();
+            e.StylusDevice.Capture(null);
         };
         LostStylusCapture += delegate(object s, StylusEventArgs e)
         {
@@ -158,7 +159,7 @@ internal class LaserBoard : Window
             e.Handled = true;
             // A mouse event promoted from a stylus has a StylusDevice. Skipping it stops the pen
             // from starting a second, mouse-sourced stroke.
-            if (active == null && e.StylusDevice == null) Begin(e.GetPosition(this), -1);
+            if (active == null && e.StylusDevice == null) { Begin(e.GetPosition(this), -1); CaptureMouse(); }
         };
         PreviewMouseMove += delegate(object s, MouseEventArgs e)
         {
@@ -170,6 +171,7 @@ internal class LaserBoard : Window
             if (active == null || source != -1) return;
             Add(e.GetPosition(this));
             End();
+            ReleaseMouseCapture();
         };
         LostMouseCapture += delegate(object s, MouseEventArgs e)
         {
