@@ -4,10 +4,6 @@ using System.Runtime.InteropServices;
 internal class GestureCheck
 {
 	[DllImport("user32.dll",SetLastError=true)] static extern int GetRegisteredRawInputDevices([Out] RawScreen.Device[] devices,ref uint count,uint size);
-	static void Require(bool ok,string context)
-	{
-		if(!ok) throw new Exception(context);
-	}
 	/// <summary>
 	/// Feeds one report through the listener's frame step and checks whether the laser is on
 	/// afterwards.
@@ -15,7 +11,7 @@ internal class GestureCheck
 	static void Feed(Dock dock,int count,int contacts,int touching,bool on,string context)
 	{
 		dock.TouchListener.Report(count,contacts,touching);
-		Require(dock.Board.IsVisible==on,context);
+		TouchCheck.Require(dock.Board.IsVisible==on,context);
 	}
 	/// <summary>
 	/// Checks the touch-screen registration, the three-finger chord and a frame split across two
@@ -24,13 +20,13 @@ internal class GestureCheck
 	internal static void Run(Dock dock)
 	{
 		var listener=dock.TouchListener;
-		Require(listener!=null,"touch listener missing");
+		TouchCheck.Require(listener!=null,"touch listener missing");
 		uint count=0,size=(uint)Marshal.SizeOf(typeof(RawScreen.Device));
 		GetRegisteredRawInputDevices(null,ref count,size);
 		var devices=new RawScreen.Device[count];
-		Require(count>0&&GetRegisteredRawInputDevices(devices,ref count,size)>=0,"raw input devices win32="+Marshal.GetLastWin32Error());
+		TouchCheck.Require(count>0&&GetRegisteredRawInputDevices(devices,ref count,size)>=0,"raw input devices");
 		// 0x100 is RIDEV_INPUTSINK: touches reach the dock while other windows have the focus.
-		Require(Array.Exists(devices,d=>d.UsagePage==0x0D&&d.Usage==0x04&&d.Flags==0x100&&d.Target==dock.Hwnd),"HID registration");
+		TouchCheck.Require(Array.Exists(devices,d=>d.UsagePage==0x0D&&d.Usage==0x04&&d.Flags==0x100&&d.Target==dock.Hwnd),"HID registration");
 		bool enabled=listener.Enabled;
 		try
 		{

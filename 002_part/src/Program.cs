@@ -35,7 +35,7 @@ internal class TouchCheck
 	/// Reads the last Win32 error, which only means something for imports declared with
 	/// SetLastError.
 	/// </summary>
-	static void Require(bool ok,string context)
+	internal static void Require(bool ok,string context)
 	{
 		if(!ok) throw new Exception(context+" win32="+Marshal.GetLastWin32Error());
 	}
