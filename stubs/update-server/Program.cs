@@ -1,5 +1,5 @@
 // Stand-in for the vendor's update host and release signing, for running the launcher on this
-// machine. release-key.xml is a stand-in release key whose public half is 001_part/release.pub.
+// machine. release-key.xml is a stand-in release key whose public half is ClassLaser/release.pub.
 //   feed VERSION IMAGE OUT                  signed feed for IMAGE (the install's base.feed)
 //   publish ROOT VERSION IMAGE [OLD_IMAGE...] core.bin, a CLD1 delta from each old image, channel.feed
 //   serve ROOT                              HTTPS on 127.0.0.1:443 as updates.example, from ROOT, with a

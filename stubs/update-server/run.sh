@@ -6,9 +6,9 @@
 set -euo pipefail
 cd "$(dirname "$0")/../.."
 ROOT=${ROOT:-$PWD/update-root}
-install=001_part/bin/Debug/net48
+install=ClassLaser/bin/Debug/net48
 server="dotnet stubs/update-server/bin/Debug/net10.0/UpdateServer.dll"
-dotnet build 001_part >/dev/null
+dotnet build ClassLaser >/dev/null
 dotnet build stubs/update-server >/dev/null
 mkdir -p "$ROOT"
 $server feed 1.0.0 "$install/LaserCore.exe" "$install/base.feed"
