@@ -73,7 +73,7 @@ static class SwitchCutout {
  internal static bool Apply(Window board,Window dock){
   IntPtr hwnd=new WindowInteropHelper(board).Handle;
   if(!GetWindowRect(hwnd,out var boardRect)||!GetWindowRect(new WindowInteropHelper(dock).Handle,out var dockRect))return false;
-  IntPtr board2=CreateRectRgn(0,0,boardRect.Right-boardRect.Left,boardRect.Bottom-boardRect.Top);
+  IntPtr boardRegion=CreateRectRgn(0,0,boardRect.Right-boardRect.Left,boardRect.Bottom-boardRect.Top);
   // The cutout is in board-window coordinates: a dock at screen (100,50) over a board at (0,0)
   // gives a cutout from (100,50).
   IntPtr cutout=CreateRectRgn(dockRect.Left-boardRect.Left,dockRect.Top-boardRect.Top,
@@ -81,10 +81,10 @@ static class SwitchCutout {
   try{
    // Mode 4 is RGN_DIFF, so the region becomes the board rectangle minus the dock rectangle,
    // letting clicks on the dock reach it while the board covers the screen.
-   if(board2==IntPtr.Zero||cutout==IntPtr.Zero||CombineRgn(board2,board2,cutout,4)==0)return false;
+   if(boardRegion==IntPtr.Zero||cutout==IntPtr.Zero||CombineRgn(boardRegion,boardRegion,cutout,4)==0)return false;
    // After a successful SetWindowRgn the system owns the region, so the handle is cleared so the
    // finally block does not delete it; on failure it is still ours and gets deleted.
-   if(SetWindowRgn(hwnd,board2,true)==0)return false;board2=IntPtr.Zero;return true;
-  }finally{if(board2!=IntPtr.Zero)DeleteObject(board2);if(cutout!=IntPtr.Zero)DeleteObject(cutout);}
+   if(SetWindowRgn(hwnd,boardRegion,true)==0)return false;boardRegion=IntPtr.Zero;return true;
+  }finally{if(boardRegion!=IntPtr.Zero)DeleteObject(boardRegion);if(cutout!=IntPtr.Zero)DeleteObject(cutout);}
  }
 }
