@@ -383,15 +383,15 @@ internal class Dock : Window
             delegate { if (!menu.IsOpen) SetMode(!Board.IsVisible); }); };
         Closing += delegate { if (TouchListener != null) { TouchListener.Dispose(); TouchListener = null; } };
 
-        MenuItem width = new MenuItem { Header = "笔迹颜色" };
-        menu.Items.Add(width);
+        MenuItem color = new MenuItem { Header = "笔迹颜色" };
+        menu.Items.Add(color);
         var colors = new[] { Tuple.Create("玫红", Brushes.DeepPink),
                              Tuple.Create("亮黄", Brushes.Gold),
                              Tuple.Create("青蓝", Brushes.DeepSkyBlue),
                              Tuple.Create("鲜红", Brushes.Red),
                              Tuple.Create("草绿", Brushes.LimeGreen) };
         foreach (Tuple<string, SolidColorBrush> c in colors)
-            Item(width.Items, c.Item1, delegate { Board.Color = c.Item2; RefreshSample(); });
+            Item(color.Items, c.Item1, delegate { Board.Color = c.Item2; RefreshSample(); });
 
         MenuItem life = new MenuItem { Header = "松手后保留" };
         menu.Items.Add(life);
