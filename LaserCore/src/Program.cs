@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Shapes;
-using Controls = System.Windows.Controls;
 
 internal class TouchCheck
 {
@@ -137,7 +136,7 @@ internal class TouchCheck
 	static async Task Drag(Dock dock,bool on)
 	{
 		var grip=Locate(dock,18,24);
-		var switchButton=Locate(dock,144,24);
+		var oldSpot=Locate(dock,144,24);
 		Require(GetAncestor(WindowFromPoint(grip),2)==dock.Hwnd,"grip target");
 		SetCursorPos(grip.X,grip.Y);
 		await Task.Delay(60);
@@ -163,7 +162,7 @@ internal class TouchCheck
 		Require(GetAncestor(WindowFromPoint(moved),2)==dock.Hwnd,"new cutout");
 		// While drawing is on, the toolbar's old spot must now hit the board, showing the board's
 		// input region followed the toolbar.
-		if(on)Require(GetAncestor(WindowFromPoint(switchButton),2)==new WindowInteropHelper(dock.Board).Handle,"old cutout remained");
+		if(on)Require(GetAncestor(WindowFromPoint(oldSpot),2)==new WindowInteropHelper(dock.Board).Handle,"old cutout remained");
 	}
 
 	public static async Task CheckWidth(Dock dock,Window pad)
@@ -192,12 +191,12 @@ internal class TouchCheck
 				Require(ratio<.5?dock.Board.InkWidth<=5:dock.Board.InkWidth>=20,"slider adjustment");
 				dock.Board.Begin(new System.Windows.Point(60,60),-1);
 				var stroke=(GlowStroke)dock.Board.Surface.Children[dock.Board.Surface.Children.Count-1];
-				// Children 0, 4 and 6 are the centre, inner and halo layers. The centre must be
-				// wider than the ink width and the halo narrower, and the halo must be opaque
+				// Children 0, 4 and 6 are the halo, inner and centre layers. The halo must be
+				// wider than the ink width and the centre narrower, and the centre must be opaque
 				// white.
-				var center=(Polyline)stroke.Children[0];var inner=(Polyline)stroke.Children[4];var halo=(Polyline)stroke.Children[6];
-				Require(inner.StrokeThickness==dock.Board.InkWidth&&center.StrokeThickness>inner.StrokeThickness&&
-					halo.StrokeThickness<inner.StrokeThickness&&halo.Stroke.ToString()=="#FFFFFFFF","glow widths");
+				var halo=(Polyline)stroke.Children[0];var inner=(Polyline)stroke.Children[4];var center=(Polyline)stroke.Children[6];
+				Require(inner.StrokeThickness==dock.Board.InkWidth&&halo.StrokeThickness>inner.StrokeThickness&&
+					center.StrokeThickness<inner.StrokeThickness&&center.Stroke.ToString()=="#FFFFFFFF","glow widths");
 				dock.Board.End();
 			}
 			dock.SettingsMenu.IsOpen=false;
