@@ -25,8 +25,9 @@ internal class GestureCheck
 		GetRegisteredRawInputDevices(null,ref count,size);
 		var devices=new RawScreen.Device[count];
 		TouchCheck.Require(count>0&&GetRegisteredRawInputDevices(devices,ref count,size)>=0,"raw input devices");
-		// 0x100 is RIDEV_INPUTSINK: touches reach the dock while other windows have the focus.
-		TouchCheck.Require(Array.Exists(devices,d=>d.UsagePage==0x0D&&d.Usage==0x04&&d.Flags==0x100&&d.Target==dock.Hwnd),"HID registration");
+		// RIDEV_INPUTSINK: touches reach the dock while other windows have the focus.
+		TouchCheck.Require(Array.Exists(devices,d=>d.UsagePage==RawScreen.Digitizer&&d.Usage==RawScreen.TouchScreen&&
+			d.Flags==RawScreen.RIDEV_INPUTSINK&&d.Target==dock.Hwnd),"HID registration");
 		bool enabled=listener.Enabled;
 		try
 		{

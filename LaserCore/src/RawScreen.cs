@@ -8,11 +8,11 @@ using System.Windows.Interop;
 internal sealed class RawScreen : IDisposable
 {
     private const int WM_INPUT = 0x00FF;
-    private const uint RIDEV_REMOVE = 0x1, RIDEV_INPUTSINK = 0x100;
+    internal const uint RIDEV_REMOVE = 0x1, RIDEV_INPUTSINK = 0x100;
     private const uint RID_INPUT = 0x10000003, RIDI_PREPARSEDDATA = 0x20000005, RIM_TYPEHID = 2;
     private const int HIDP_STATUS_SUCCESS = 0x00110000, HidP_Input = 0;
     // Digitizer page: touch screen, tip switch, contact identifier and contact count.
-    private const ushort Digitizer = 0x0D, TouchScreen = 0x04, TipSwitch = 0x42, ContactId = 0x51, ContactCount = 0x54;
+    internal const ushort Digitizer = 0x0D, TouchScreen = 0x04, TipSwitch = 0x42, ContactId = 0x51, ContactCount = 0x54;
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct Device
